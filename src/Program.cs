@@ -15,12 +15,15 @@ namespace ConsoleApplication2
         {
             Console.WriteLine("SMSS SMS Gateway Start");
 
+            // Gateway base address
+            String infobipBase = Environment.GetEnvironmentVariable("INFOBIP_URL") ?? "https://api.infobip.com";
+
 
             // Check internet connection
             try
             {
 
-                System.Net.Dns.GetHostByName("api.infobip.com");
+                System.Net.Dns.GetHostByName(new Uri(infobipBase).Host);
             }
             catch
             {
@@ -34,16 +37,16 @@ namespace ConsoleApplication2
 
 
             // Core logic to read the markup files and send bulk sms
-            String failDir = @"C:\smss\Fail";
-            String retryDir = @"C:\smss\Retry";
-            String originalDir = @"C:\smss\Original";
-            String successDir = @"C:\smss\Success";
+            String failDir = @"C:/smss/Fail";
+            String retryDir = @"C:/smss/Retry";
+            String originalDir = @"C:/smss/Original";
+            String successDir = @"C:/smss/Success";
             
             
-            String logDir = @"C:\smss\Reports";
+            String logDir = @"C:/smss/Reports";
 
             //Source Msisdn - 
-            string sourceMSISDNFile = @"C:\smss\Config\sourceMSISDN.ini";
+            string sourceMSISDNFile = @"C:/smss/Config/sourceMSISDN.ini";
 
 
 
@@ -101,7 +104,7 @@ namespace ConsoleApplication2
   
 
             // 1) Read sms file from those dir and write to retry folder
-            string[] text_path_files = Directory.GetFiles(@"C:\obrino\sms", @"*.SMS");
+            string[] text_path_files = Directory.GetFiles(@"C:/obrino/sms", @"*.SMS");
             int fileIndex = 0;
             int phoneIndex = 0;
 
@@ -120,7 +123,7 @@ namespace ConsoleApplication2
                     phoneIndex += 1;
 
 
-                    string retry_full_path = string.Format(@"{0}\{1}__{2}_{3}.SMS",
+                    string retry_full_path = string.Format(@"{0}/{1}__{2}_{3}.SMS",
                                                 retryDir,
                                                 DateTime.Now.ToString("yyyy_MM_dd_HH_mm_ss"),
                                                 fileIndex,
@@ -142,7 +145,7 @@ namespace ConsoleApplication2
                 TextCSV.Close();
 
 
-                string moveToPath = string.Format(@"{0}\{1}__{2}.SMS",
+                string moveToPath = string.Format(@"{0}/{1}__{2}.SMS",
                                                     originalDir,
                                                     DateTime.Now.ToString("yyyy_MM_dd_HH_mm_ss"),
                                                     fileIndex);
@@ -182,7 +185,7 @@ namespace ConsoleApplication2
                
 
                 //report
-                string reportFile = string.Format(@"{0}\{1}.csv", logDir, DateTime.Now.ToString("yyyy_MM")); ;
+                string reportFile = string.Format(@"{0}/{1}.csv", logDir, DateTime.Now.ToString("yyyy_MM")); ;
                 StreamWriter reportFileWrite;
 
                 int credit;
@@ -191,9 +194,9 @@ namespace ConsoleApplication2
                 try
                 {
                     //get credits
-                    String data2 = String.Format(@"https://api.infobip.com/api/command?username={0}&password={1}&cmd=CREDITS",
+                    String data2 = String.Format(@"{2}/api/command?username={0}&password={1}&cmd=CREDITS",
                   Uri.EscapeDataString(authUsername),
-                  Uri.EscapeDataString(authPassword));
+                  Uri.EscapeDataString(authPassword), infobipBase);
                     WebRequest request2 = WebRequest.Create(data2);
                     request2.Proxy = GlobalProxySelection.GetEmptyWebProxy();
                     request2.Credentials = CredentialCache.DefaultCredentials;
@@ -272,14 +275,14 @@ namespace ConsoleApplication2
 
 
                     // Success dir path
-                    String successDirPath = String.Format(@"{0}\{1}",
+                    String successDirPath = String.Format(@"{0}/{1}",
                                                             successDir,
                                                             DateTime.Now.ToString("yyyy_MM")
                         );
 
 
                     // Success save path
-                    String successSaveFilePath = String.Format(@"{0}\{1}_{2}.SMS",
+                    String successSaveFilePath = String.Format(@"{0}/{1}_{2}.SMS",
                                                                 successDirPath,
                                                                 DateTime.Now.ToString("dd_HH_mm_ss"),
                                                                 loopIndex
@@ -287,7 +290,7 @@ namespace ConsoleApplication2
                     
 
                     // Fail save path
-                    String failSaveFilePath = String.Format(@"{0}\{1}_{2}.SMS",
+                    String failSaveFilePath = String.Format(@"{0}/{1}_{2}.SMS",
                                                             failDir,
                                                             DateTime.Now.ToString("yyyy_MM_dd_HH_mm_ss"),
                                                             loopIndex
@@ -313,7 +316,7 @@ namespace ConsoleApplication2
 
 
                     
-                        infobipURL = "https://api.infobip.com/api/sendsms/xml";
+                        infobipURL = infobipBase + "/api/sendsms/xml";
                         infoBipRequest = WebRequest.Create(infobipURL);
                         infoBipRequest.Method = "POST";
                         infoBipRequest.ContentType = "text/xml";
