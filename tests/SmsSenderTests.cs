@@ -100,8 +100,9 @@ public class SmsSenderTests : IDisposable
         Thread.Sleep(1100);
         Inbox("+38640123458\tagain");
         Run("user secret");
-        Assert.Equal(report, Report().Take(4));
-        Assert.Equal(5, Report().Length);
+        var appended = Report();
+        Assert.Equal(report, appended.Take(4));
+        Assert.Equal(5, appended.Length);
         Assert.Equal(new[] { "SMS from +12025550123 to 38640123456: a b c d e f", "SMS from +12025550123 to 38640123458: again" }, Delivered());
     }
 
